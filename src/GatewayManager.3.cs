@@ -328,10 +328,10 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
     { return c.IsHandleCreated && c.Visible && c.Parent != null && c.RectangleToScreen(c.ClientRectangle).Contains(screen); }
     // --- Building blocks ---------------------------------------------------
 
-    Button Button(string title, Action action, bool primary) { return Button(title, action, primary ? UiKind.Primary : UiKind.Normal); }
+    Button Button(string title, Action action, bool primary) { return Button(title, action, primary ? UiKind.Primary : UiKind.Secondary); }
     Button Button(string title, Action action, UiKind kind) { return Button(title, action, kind, null); }
     Button Button(string title, Action action, bool primary, string glyph)
-    { return Button(title, action, primary ? UiKind.Primary : UiKind.Normal, glyph); }
+    { return Button(title, action, primary ? UiKind.Primary : UiKind.Secondary, glyph); }
     Button Button(string title, Action action, UiKind kind, string glyph)
     {
         UiButton b = new UiButton(title, kind, glyph);

@@ -309,39 +309,6 @@ sealed partial class GatewayManager : Form, IMessageFilter
         return s;
     }
 
-    // Reads the machine on a background thread, then paints the page.
-    // False when another task is already running, so the callers' handlers keep the
-    // result they painted themselves instead of blanking it back to the placeholder.
-    private async Task<bool> RefreshState(bool announce)
-    {
-        // A second refresh while one is running is dropped rather than queued.
-        if (busy) { return false; }
-        busy = true;
-        SetActivity(announce ? "Refreshing…" : "Checking the machine…", Ui.Muted);
-        try
-        {
-            // Awaiting without ConfigureAwait resumes on the window's thread, which ApplyState
-            // needs to touch controls.
-            state = await Task.Run(() => GatherState());
-            ApplyState();
-            SetActivity(state.Error.Length > 0 ? "Could not read everything. " + state.Error
-                                              : "Machine state is up to date.", Ui.Muted);
-            return true;
-        }
-        catch (Exception e)
-        {
-            // Clearing the snapshot makes ApplyState a no-op until a later read succeeds.
-            state = null;
-            statusPill.Set("Needs attention", Ui.Red, Ui.RedSoft);
-            SetActivity("Could not read the machine: " + e.Message, Ui.Red);
-            return false;
-        }
-        finally
-        {
-            busy = false;
-        }
-    }
-
     // Paints the status pill and the wizard's name and computers from the snapshot.
     private void ApplyState()
     {
@@ -462,7 +429,7 @@ sealed partial class GatewayManager : Form, IMessageFilter
     {
         string heading, body;
         Split(text, out heading, out body);
-        return UiDialog.Show(this, heading, body, danger ? UiDialog.Tone.Warning : UiDialog.Tone.Question, okText, "Cancel");
+        return UiDialog.Show(this, heading, body, danger ? UiDialog.Tone.Danger : UiDialog.Tone.Question, okText, "Cancel");
     }
 
     private void Tell(string text)

@@ -124,6 +124,55 @@ sealed partial class GatewayManager : Form, IMessageFilter
         Run("Set up the gateway", work);
     }
 
+    /// <summary>
+    /// Runs one operation off the window's thread, with the buttons disabled and the progress
+    /// shown; the details get its lines, and the lists, the state and the page are read again
+    /// afterwards.
+    /// </summary>
+    async void RunAsync(string name, Action<GatewayOperations> work)
+    {
+        if (busy) return;
+        busy = true;
+        foreach (Button b in actions) if (!b.IsDisposed) b.Enabled = false;
+        progressHost.Visible = true;
+        SetActivity(name + "…", Ui.Ink);
+        Write("[" + DateTime.Now.ToString("T") + "] " + name);
+        Exception error = null;
+        try { await Task.Run(() => work(new GatewayOperations(Write, packageDirectory))); }
+        catch (Exception ex) { error = ex; }
+        busy = false;
+        progressHost.Visible = false;
+        foreach (Button b in actions) if (!b.IsDisposed) b.Enabled = true;
+        if (IsDisposed) return;
+        if (error == null)
+        {
+            Write("Done.");
+            SetActivity("✓  " + name + ": done.", Ui.Green);
+        }
+        else
+        {
+            Write("ERROR: " + error.Message);
+            SetActivity(name + " failed: " + FirstLine(error.Message), Ui.Red);
+            ShowError(name + " failed", error.Message);
+        }
+        RefreshCertificates();
+        RefreshProfiles();
+        RefreshBackups();
+        await RefreshState(false);
+        if (!IsDisposed) ShowPage(currentPage, true);
+    }
+
+    /// <summary>Shows the text with the seconds gone by on the activity line until the task ends.</summary>
+    async Task Counting(Task task, string text)
+    {
+        DateTime start = DateTime.UtcNow;
+        while (!task.IsCompleted && !IsDisposed)
+        {
+            SetActivity(text + "  " + (int)(DateTime.UtcNow - start).TotalSeconds + " s", Ui.Ink);
+            await Task.WhenAny(task, Task.Delay(1000));
+        }
+    }
+
     /// <summary>Quietly looks for a newer build in the background and records the offer.</summary>
     async Task CheckOfferQuietly()
     {

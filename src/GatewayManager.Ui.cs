@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Text;
@@ -15,6 +16,20 @@ sealed partial class GatewayManager
 		// is 1.5. A forced scale keeps whatever K was set before this constructor ran.
 		if (!scaleForced) { using (var probe = CreateGraphics()) Ui.K = Math.Max(1f, probe.DpiX / 96f); }
 		AutoScaleMode = AutoScaleMode.None; // every pixel below is already in device pixels
+		actions = new List<Button>(); nav = new Dictionary<string, NavItem>(); focusHooked = new HashSet<Control>();
+		output = new TextBox(); activity = new Label(); computerName = new Label(); computerCaption = new Label(); statusPill = new Pill();
+		progress = new ProgressBar(); progressHost = new Panel(); detailsLink = new LinkLabel(); detailsPanel = new Panel();
+		side = new Panel(); topBar = new Panel(); pages = new PagePanel(); viewport = new Panel();
+		pageBar = new ThinScrollBar(); logBar = new ThinScrollBar();
+		// About 60 frames a second for the scroll animation; the gateway's state is polled every 15 seconds.
+		smooth = new System.Windows.Forms.Timer { Interval = 15 }; poll = new System.Windows.Forms.Timer { Interval = 15000 };
+		fqdn = new UiTextBox(); backend = new UiTextBox(); user = new UiTextBox(); clients = new UiTextBox();
+		wizComputerInput = new UiTextBox(); cfName = new UiTextBox();
+		restrict = new CheckBox(); signRdp = new CheckBox();
+		certificates = new UiCombo(); backups = new UiCombo(); wizCerts = new UiCombo(); wizName = new UiCombo(); cfComputer = new UiCombo();
+		wizComputers = new UiListBox(); deviceOptions = new FlowLayoutPanel();
+		redirect = new Dictionary<string, CheckBox>(); profiles = new DataGridView();
+		installedGateway = "";
 		packageDirectory = FindPackage();
 		Text = "OT Cred RD Gateway Manager" + (Sys.UnsignedTestBuild ? "  —  TEST BUILD (unsigned payload allowed)" : "");
 		try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
@@ -103,9 +118,9 @@ sealed partial class GatewayManager
 			FormClosed += (s, e) => Application.RemoveMessageFilter(this);
 			// The update check runs only after the first status refresh, and its failure becomes a
 			// result shown to the user instead of an exception.
-			Shown += async (s, e) => { await RefreshAsync(false); UpdateCheckResult r; try { r = await UpdateChecker.CheckAsync(); } catch (Exception ex) { r = new UpdateCheckResult("Check failed", ex.Message + "\r\n"); } ShowUpdateResult(r); };
+			Shown += (s, e) => RefreshAtStart();
 			// Ticks that fire while a task is busy are skipped, not queued.
-			poll.Tick += async (s, e) => { if (!busy) await RefreshAsync(false); };
+			poll.Tick += (s, e) => { if (!busy) Refresher(); };
 			poll.Start();
 		}
 	}

@@ -22,11 +22,9 @@ internal sealed partial class GatewayManager : Form, IMessageFilter {
  private const string Recovery = "\n\nBefore you continue, make sure you can still sign in to this server without the gateway: at its console, or with an administrator password over a direct connection.";
  private const int SetupListAll = 10;
  private static readonly string[,] PageList = {
-  {"Overview","Overview"},{"Wizard","Set up step by step ›"},
-  {"Setup","Gateway settings"},{"Policy","Who can use it"},{"Rd","Connection redirections"},
-  {"Client","Connection profiles"},{"Files","User connection files"},
-  {"Access","Login access"},{"Audit","Activity log"},
-  {"Maintenance","Maintenance"},{"Troubleshoot","Troubleshooting"},{"Repair","Repair"}};
+  {"Start","Set up this gateway","\uE80F"},{"Connection files","Files people connect with","\uE8A5"},
+  {"Settings","Advanced gateway settings","\uE713"},{"Certificates","The gateway's TLS certificate","\uEB95"},
+  {"Maintenance","Updates, logs and roll back","\uE90F"}};
  private static bool preview = false;
  private static bool scaleForced = false;
 

@@ -19,6 +19,19 @@ internal static class GatewayUpdate
     private const string Key = @"SOFTWARE\RaldeDex\RDGateway";
     private const long MaxInstallerSize = 64L * 1024 * 1024;
 
+    // The portal in use: the UpdateServer value beside AutoUpdate, where one is set, else Server.
+    public static string Portal
+    {
+        get
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key))
+            {
+                string value = key == null ? null : key.GetValue("UpdateServer") as string;
+                return string.IsNullOrEmpty(value) ? Server : value.TrimEnd('/');
+            }
+        }
+    }
+
     public static string UpdateRoot
     {
         get { return Path.Combine(Sys.StateRoot, "Updates"); }
@@ -81,7 +94,7 @@ internal static class GatewayUpdate
         offer.Version = new Version(rawVersion);
         // The file name is derived from the version, not taken from the offer, so a mismatching
         // "file" or "url" field is rejected rather than used.
-        offer.File = "RaldeDexRDGatewaySetup-" + offer.VersionText + "-x64.exe";
+        offer.File = "OTCredRDGatewaySetup-" + offer.VersionText + "-x64.exe";
         if (S("platform") != "rdgateway")
         {
             throw new GatewayException("Update offer is not for OT Cred RD Gateway.");
@@ -121,10 +134,10 @@ internal static class GatewayUpdate
     // HTTP 404 = no update published; a parse error or bad request is not that.
     public static UpdateOffer FetchOffer()
     {
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Server + "/api/update/rdgateway");
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Portal + "/api/update/rdgateway");
         request.Timeout = 30000;
         request.ReadWriteTimeout = 30000;
-        // Redirects are refused so the offer can only come from Server itself.
+        // Redirects are refused so the offer can only come from the portal itself.
         request.AllowAutoRedirect = false;
         request.UserAgent = "ObveRel/" + InstalledVersion;
         try
@@ -255,7 +268,7 @@ internal static class GatewayUpdate
         Sys.ProtectFolder(UpdateRoot);
         // Older installers are removed before downloading; files that are locked or denied are
         // left in place.
-        foreach (string file in Directory.GetFiles(UpdateRoot, "RaldeDexRDGatewaySetup-*.exe"))
+        foreach (string file in Directory.GetFiles(UpdateRoot, "OTCredRDGatewaySetup-*.exe"))
         {
             try { File.Delete(file); }
             catch (IOException) { }
@@ -263,10 +276,10 @@ internal static class GatewayUpdate
         }
         string final = Path.Combine(UpdateRoot, offer.File);
         string partial = final + ".partial";
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Server + "/download/" + offer.File);
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Portal + "/download/" + offer.File);
         request.Timeout = 60000;
         request.ReadWriteTimeout = 60000;
-        // Redirects are refused here too, so the bytes come only from Server's /download path.
+        // Redirects are refused here too, so the bytes come only from the portal's /download path.
         request.AllowAutoRedirect = false;
         request.UserAgent = "ObveRel/" + InstalledVersion;
         try

@@ -204,7 +204,8 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
     {
         PageHeader("Start", "Set up this server so people can reach their office computers from anywhere and sign in with the OT Auth app.");
         GatewayState s = state;
-        UiButton again = Button("Check again", () => RefreshState(false), false, "\uE72C");
+        Button again = null;
+        again = Button("Check again", () => CheckAgain(again), false, "\uE72C");
 
         if (s == null)
         {
@@ -226,13 +227,13 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
         {
             Card(Ui.AmberMark, "Next step: turn on OT Cred sign-in",
                 "OT Cred is installed, but RD Gateway does not use it yet, so connection files do not work. Click Set up the gateway to switch RD Gateway to OT Cred.",
-                Button("Set up the gateway", SetUpGateway, true), again);
+                Button("Set up the gateway", WizardFinish, true), again);
         }
         else if (!s.ServiceRunning)
         {
             Card(Ui.RedMark, "The RD Gateway service is not running",
                 "No one can connect through this gateway until it runs again. Click Set up the gateway to repair and restart it.",
-                Button("Set up the gateway", SetUpGateway, true),
+                Button("Set up the gateway", WizardFinish, true),
                 Button("Open Windows services", () => Open("services.msc"), false), again);
         }
         else if (s.CertExpiresSoon)
@@ -275,7 +276,7 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
             s == null ? null : State(computersOk, computersOk ? "Done: " + Count(s.Targets.Count, "computer") + ": " + Names(s.Targets) + "." : "", "Not done yet."),
             FieldLabel("Computer name"), Inline(wizComputerInput, Button("Add", AddComputer, false, "\uE710"), Button("Remove selected", RemoveComputer, false)),
             wizComputers,
-            Button("Set up the gateway", SetUpGateway, s == null || !s.Ready),
+            Button("Set up the gateway", WizardFinish, s == null || !s.Ready),
             Button("Save computer list only", SaveComputers, false));
 
         List<string> addresses = s != null ? s.Addresses : new List<string>();
@@ -630,138 +631,6 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
                 }
             }
             Run("Add certificate", ops => { string thumbprint = ops.ImportPem(path, key, null); SelectCertificate(thumbprint); });
-        }
-    }
-
-    private async void SetUpGateway()
-    {
-        if (busy)
-        {
-            return;
-        }
-        if (wizCertList.Count == 0)
-        {
-            Tell("No certificate yet\n\nIn step 1, click Add certificate file, choose the certificate from your certificate provider, then click Set up the gateway again.");
-            return;
-        }
-        if (wizName.Text.Trim().Length == 0)
-        {
-            Tell("No gateway address yet\n\nIn step 2, choose your company's gateway address, the one on the certificate.");
-            wizName.Focus();
-            return;
-        }
-        if (wizComputers.Items.Count == 0)
-        {
-            Tell("No computers yet\n\nIn step 3, add at least one office computer, by the name this server uses to reach it. Press Add for each one, then set up the gateway again.");
-            wizComputerInput.Focus();
-            return;
-        }
-
-        X509Certificate2 cert = wizCertList[wizCerts.SelectedIndex];
-        List<string> computers = wizComputers.Items.Cast<object>().Select(Convert.ToString).ToList();
-        string fqdn = wizName.Text.Trim();
-        bool firstTime = installedGateway.Length == 0;
-        // The existing group is reused when there is one, otherwise a default name is offered.
-        string first = String.IsNullOrEmpty(state.SimpleUserGroup) ? "RDG-Remote-Users" : state.SimpleUserGroup;
-        // A group is asked for only on first setup, and only when no group or no members are
-        // known.
-        bool needsGroup = String.IsNullOrEmpty(state.SimpleUserGroup) || state.SimpleUsers.Count == 0;
-        if (firstTime && needsGroup)
-        {
-            string groupName = Ask("Name a group for your people",
-                "OT Cred adds computers running this gateway to this Windows group. Put the people who may connect in it, on this computer or in AD DS, for example OFFICE\\RDG-Remote-Users.",
-                first, false);
-            if (groupName == null)
-            {
-                return;
-            }
-            first = groupName.Trim();
-            if (first.Length == 0)
-            {
-                Tell("No group name\n\nType a group name, then click Set up the gateway again.");
-                return;
-            }
-        }
-
-        string note = firstTime && needsGroup
-            ? "Next you’ll name a group for your people."
-            : firstTime
-                ? "Turning on OT Cred sign-in now."
-                : String.Equals(fqdn, installedGateway, StringComparison.OrdinalIgnoreCase)
-                    ? "The address is unchanged."
-                    : "The gateway address changes: people reconnect to " + fqdn + " with connection files made for that address.";
-        // The second confirmation appears only when the first was accepted and a new group is
-        // being named; cancelling either one stops the setup.
-        if (!Confirm("Set up the gateway now?\n\n"
-            + "Address: " + fqdn + "\n"
-            + "Certificate: " + (String.IsNullOrEmpty(cert.FriendlyName) ? cert.Subject : cert.FriendlyName) + "\n"
-            + "People may connect to: " + String.Join(", ", computers) + "\n\n"
-            + note + "\n\n"
-            + (firstTime ? "A backup is taken first. Windows is not restarted." : "A backup is taken first. RD Gateway restarts for a few seconds."), "Set up the gateway")
-            || (firstTime && needsGroup && !Confirm("Use this group name?\n\n" + first + "\n\nComputers running this gateway add this Windows group. Put your people in it, on this computer or in AD DS. Username matching checks that a person is in this group.", "Use this name")))
-        {
-            return;
-        }
-
-        // The thumbprint is passed in upper case so it compares the same way however the store
-        // returned it.
-        string thumbprint = cert.Thumbprint.ToUpperInvariant();
-        SetBusy(true, "Setting up the gateway…");
-        try
-        {
-            // The setup runs off the UI thread. ConfigureAwait(true) returns to the UI thread for
-            // the message boxes that follow.
-            await Task.Run(() =>
-            {
-                GatewayOperations ops = NewOps();
-                // The order matters: install first, then the group, rename, computers and
-                // certificate activation, and service access last. Each step relies on the ones
-                // before it.
-                if (firstTime)
-                {
-                    ops.InstallOrUpgrade(new GatewaySettings { Fqdn = fqdn, BackendServer = ".", GatewayUser = "current", ClientIpEnabled = false });
-                }
-                if (firstTime && needsGroup)
-                {
-                    ops.SetSimpleUserGroup(first);
-                }
-                // On first setup installedGateway is empty, so the rename always runs and writes
-                // the new address.
-                bool same = String.Equals(fqdn, installedGateway, StringComparison.OrdinalIgnoreCase);
-                if (!same)
-                {
-                    ops.RenameGateway(fqdn);
-                }
-                ops.ApplyComputers(computers);
-                ops.ActivateWith(thumbprint);
-                ops.EnsureWorkerAccess();
-            }).ConfigureAwait(true);
-            Status("Gateway ready");
-            MessageBox.Show(this, "The gateway is set up and OT Cred sign-in is on." + Environment.NewLine + Environment.NewLine + "A backup was taken. Nothing else changed.", "Set up the gateway", MessageBoxButtons.OK, MessageBoxIcon.Information);
-        }
-        catch (Exception ex)
-        {
-            StringBuilder text = new StringBuilder(ex.Message);
-            // Inner exception messages are added line by line, because the outer message alone
-            // often hides the cause.
-            foreach (Exception inner in ex.InnerExceptions())
-            {
-                text.AppendLine().Append(inner.Message);
-            }
-            MessageBox.Show(this, "Set up stopped\n\n" + text.ToString().TrimEnd(), "Set up the gateway", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-        }
-        finally
-        {
-            // Busy is cleared and the state re-read even after a failure, so the pages show what
-            // was actually applied.
-            SetBusy(false, null);
-            RefreshState(false);
-            if (firstTime && needsGroup)
-            {
-                // This reminder is shown after a first setup with a new group, even when the setup
-                // stopped with an error.
-                Tell("Almost done\n\nAdd the people who may connect to the group " + first + ", on this computer (Local Users and Groups) or in AD DS. Allow up to 30 minutes for OT Cred to copy the name to the computers it administers; all of them sync together, and one offline computer stops that update for all.");
-            }
         }
     }
 }
