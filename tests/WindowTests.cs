@@ -1,0 +1,51 @@
+using System.Linq;
+using Xunit;
+
+public class WindowTests
+{
+    [Fact]
+    public void TheSideBarOpensEachOfTheFivePages()
+    {
+        using (Window w = new Window().Open())
+        {
+            string[] pages = { "Start", "Connection files", "Settings", "Certificates", "Maintenance" };
+            Assert.Equal(pages, w.All().OfType<NavItem>().Select(n => n.Title).ToArray());
+            foreach (string page in pages.Reverse())
+            {
+                w.Nav(page).PerformClick();
+                Window.Pump(50);
+                Assert.Equal(page, w.Texts.First());
+                Assert.True(w.Nav(page).Selected);
+            }
+        }
+    }
+
+    [Fact]
+    public void SettingUpWithoutACertificateAsksForOneFirst()
+    {
+        using (Window w = new Window().Open())
+        {
+            Assert.True(Window.PumpUntil(() => w.Texts.Contains("Next step: set up the gateway")));
+            w.Button("Set up the gateway").PerformClick();
+            Assert.True(Window.PumpUntil(() => w.Dialogs.Count > 0));
+            Assert.StartsWith("Pick your certificate first", w.Dialogs[0]);
+            Assert.Equal("Start", w.Texts.First());
+        }
+    }
+
+    [Fact]
+    public void AnOperationWritesItsLinesAndDoneToTheDetails()
+    {
+        using (Window w = new Window().Open())
+        {
+            w.Nav("Maintenance").PerformClick();
+            w.Button("Run maintenance now").PerformClick();
+            Assert.True(Window.PumpUntil(() => w.Details.Contains("Done.") || w.Details.Contains("ERROR")), w.Details);
+            string[] lines = w.Details.Trim().Split('\n').Select(l => l.Trim()).ToArray();
+            Assert.Matches(@"^\[[0-9:]+\] Run maintenance$", lines[lines.Length - 3]);
+            Assert.Equal("No gateway policy; nothing to do.", lines[lines.Length - 2]);
+            Assert.Equal("Done.", lines[lines.Length - 1]);
+            Assert.True(w.Button("Run maintenance now").Enabled);
+        }
+    }
+}
