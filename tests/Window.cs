@@ -22,6 +22,8 @@ internal sealed class Window : IDisposable
 
     public Window()
     {
+        // The window's awaits come back through its message queue, as under Application.Run.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "windows-host.json"), HostFile);
         Environment.SetEnvironmentVariable("OTCRED_WINDOWS_HOST", HostFile);
         // Every dialog the program opens is read and answered with its first button.

@@ -42,6 +42,7 @@ public class WindowTests
             w.Button("Run maintenance now").PerformClick();
             Assert.True(Window.PumpUntil(() => w.Details.Contains("Done.") || w.Details.Contains("ERROR")), w.Details);
             string[] lines = w.Details.Trim().Split('\n').Select(l => l.Trim()).ToArray();
+            Assert.True(lines.Length >= 3, w.Details);
             Assert.Matches(@"^\[[0-9:]+\] Run maintenance$", lines[lines.Length - 3]);
             Assert.Equal("No gateway policy; nothing to do.", lines[lines.Length - 2]);
             Assert.Equal("Done.", lines[lines.Length - 1]);
