@@ -41,7 +41,7 @@ public class HostTests
             string before = File.ReadAllText(w.HostFile);
             w.Nav("Settings").PerformClick();
             w.Button("Inspect").PerformClick();
-            Assert.True(Window.PumpUntil(() => w.Details.Contains("Done.") || w.Details.Contains("ERROR")), w.Details);
+            Assert.True(Window.PumpUntil(() => w.Details.Contains("Done.") && w.Details.Contains("No changes made.") || w.Details.Contains("ERROR")), w.Details);
             Assert.Contains("OS product type: 3 (server)", w.Details);
             Assert.Contains("RD Gateway role: installed", w.Details);
             Assert.Contains("Plug-ins: native / native; configured: False", w.Details);

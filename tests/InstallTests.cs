@@ -47,7 +47,7 @@ public class InstallTests
                 ComboBox certificates = w.All().OfType<ComboBox>().Single(c => c.AccessibleName == "Certificate");
                 certificates.SelectedIndex = certificates.Items.Cast<string>().ToList().FindIndex(i => i.EndsWith(thumbprint));
                 w.Button("Install / repair + activate").PerformClick();
-                Assert.True(Window.PumpUntil(() => w.Details.Contains("ERROR: "), 90), w.Details + string.Join("\n", w.Dialogs));
+                Assert.True(Window.PumpUntil(() => w.Details.Contains("ERROR: ") && w.Details.Contains("TLS certificate: "), 90), w.Details + string.Join("\n", w.Dialogs));
                 Assert.Contains("TLS certificate: CN=rdg01.example.com", w.Details);
                 Assert.Contains("ERROR: A valid Authenticode signature of GARTAVO TECHNOLOGIES PRIVATE LIMITED is required: OTCredRDGateway.dll. Unsigned or test payloads cannot be installed.", w.Details);
                 Assert.True(Window.PumpUntil(() => w.Dialogs.Any(d => d.StartsWith("Install and activate failed"))), string.Join("\n", w.Dialogs));

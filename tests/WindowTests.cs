@@ -40,12 +40,13 @@ public class WindowTests
         {
             w.Nav("Maintenance").PerformClick();
             w.Button("Run maintenance now").PerformClick();
-            Assert.True(Window.PumpUntil(() => w.Details.Contains("Done.") || w.Details.Contains("ERROR")), w.Details);
+            // Mono does not keep one order between the worker's BeginInvoke and the await's way back,
+            // so its last line may come after "Done."; the test waits for both.
+            Assert.True(Window.PumpUntil(() => w.Details.Contains("Done.") && w.Details.Contains("nothing to do.") || w.Details.Contains("ERROR")), w.Details);
             string[] lines = w.Details.Trim().Split('\n').Select(l => l.Trim()).ToArray();
             Assert.True(lines.Length >= 3, w.Details);
             Assert.Matches(@"^\[[0-9:]+\] Run maintenance$", lines[lines.Length - 3]);
-            Assert.Equal("No gateway policy; nothing to do.", lines[lines.Length - 2]);
-            Assert.Equal("Done.", lines[lines.Length - 1]);
+            Assert.Equal(new[] { "Done.", "No gateway policy; nothing to do." }, lines.Skip(lines.Length - 2).OrderBy(l => l));
             Assert.True(w.Button("Run maintenance now").Enabled);
         }
     }
