@@ -160,12 +160,11 @@ namespace System.Management
             Dictionary<string, object> host = WindowsHost.Read();
             string className = m.Groups[2].Value;
             List<Dictionary<string, object>> instances;
-            int baseIndex = 0;
-            // Win32_Service is read off the host's services, so both stand-ins agree.
-            if (className.Equals("Win32_Service", StringComparison.OrdinalIgnoreCase) && ns.Equals(@"root\CIMV2", StringComparison.OrdinalIgnoreCase))
+            // Win32_Service is read off the host's services, so both stand-ins agree; its instances are read-only here.
+            bool services = className.Equals("Win32_Service", StringComparison.OrdinalIgnoreCase) && ns.Equals(@"root\CIMV2", StringComparison.OrdinalIgnoreCase);
+            if (services)
             {
                 instances = WindowsHost.List(host, "Services");
-                baseIndex = int.MinValue;
             }
             else
             {
@@ -183,7 +182,7 @@ namespace System.Management
                 Dictionary<string, object> values = instance
                     .Where(p => select == null || select.Contains(p.Key, StringComparer.OrdinalIgnoreCase))
                     .ToDictionary(p => p.Key, p => p.Value);
-                found.Add(new ManagementObject(ns, className, baseIndex == int.MinValue ? -1 : i, values));
+                found.Add(new ManagementObject(ns, className, services ? -1 : i, values));
             }
             return new ManagementObjectCollection(found);
         }
