@@ -411,6 +411,7 @@ sealed partial class GatewayManager : Form, IMessageFilter {
         var settings = new GatewaySettings {
             GatewayFqdn = fqdn.Text,
             Backend = backend.Text,
+            Backends = GatewayOperations.PolicyExists ? Sys.List(GatewayOperations.ReadPolicy(), "targets") : new List<string>(),
             AuthorizedUser = user.Text,
             RestrictClientIP = restrict.Checked,
             CertificateThumbprint = SelectedThumbprintQuiet() ?? ""

@@ -96,8 +96,8 @@ sealed partial class GatewayManager
 		// Any failure while reading the policy is treated as having no policy, so the window still
 		// opens.
 		bool hasPolicy = false; try { hasPolicy = GatewayOperations.PolicyExists; } catch { }
-		LoadSettings(hasPolicy, true);
 		RefreshCertificates();
+		LoadSettings(hasPolicy, true);
 		RefreshProfiles();
 		RefreshBackups();
 		// Preview mode fills in state at once, because the refresh on Shown and the poll timer

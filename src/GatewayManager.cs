@@ -276,7 +276,7 @@ internal sealed partial class GatewayManager : Form, IMessageFilter {
    int self = Process.GetCurrentProcess().Id;
    // Wait up to two minutes for the installed manager to close.
    for (int i = 0; i < 120; i++){
-    bool running = Process.GetProcessesByName("ObveRel").Any(p => {
+    bool running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Sys.InstalledManager)).Any(p => {
      // Reading MainModule can throw for processes that cannot be inspected; those are treated as
      // not being the manager.
      try { return p.Id != self && string.Equals(p.MainModule.FileName, Sys.InstalledManager, StringComparison.OrdinalIgnoreCase); }

@@ -79,9 +79,10 @@ internal static class Sys
   {
     var sb = new StringBuilder(); int depth = 0; bool instr = false;
     for (int i = 0; i < json.Length; i++) { char ch = json[i];
-      // Quote toggling skips a quote preceded by a single backslash but not one preceded by two,
-      // so an escaped backslash that ends a string does not leave the indenter stuck inside it.
-      if (ch == '"' && (i == 0 || json[i-1] != '\\' || (i > 1 && json[i-2] == '\\'))) instr = !instr;
+      // A quote is escaped when an odd number of backslashes stands right before it; an even
+      // number is escaped backslashes, so the quote still ends the string.
+      int slashes = 0; while (slashes < i && json[i-1-slashes] == '\\') slashes++;
+      if (ch == '"' && slashes % 2 == 0) instr = !instr;
       if (instr) { sb.Append(ch); continue; }
       if (ch == '{' || ch == '[') { sb.Append(ch).Append("\r\n").Append(new string(' ', ++depth*2)); }
       else if (ch == '}' || ch == ']') { sb.Append("\r\n").Append(new string(' ', --depth*2)).Append(ch); }

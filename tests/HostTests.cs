@@ -9,27 +9,17 @@ public class HostTests
     [Fact]
     public void StartReadsTheHostAndCheckAgainSeesTheServiceStop()
     {
-        bool hadRoot = Directory.Exists(Sys.Root);
-        Directory.CreateDirectory(Sys.Root);
-        try
+        using (new Placed(Sys.ConfigPath, "{\"version\":2,\"gateway\":\"rdg01.example.com\",\"users\":[\"RDG01\\\\admin\"],\"targets\":[\"pc01\"],\"permanentProfiles\":{},\"keys\":{}}"))
+        using (Window w = new Window())
         {
-            File.WriteAllText(Sys.ConfigPath, "{\"version\":2,\"gateway\":\"rdg01.example.com\",\"users\":[\"RDG01\\\\admin\"],\"targets\":[\"pc01\"],\"permanentProfiles\":{},\"keys\":{}}");
-            using (Window w = new Window())
-            {
-                w.ChangeHost("\"AuthenticationPluginName\": \"native\"", "\"AuthenticationPluginName\": \"OTCred.RDG.Auth\"");
-                w.Open();
-                Assert.True(Window.PumpUntil(() => w.Pill == "Ready"), w.Pill);
-                Assert.Contains("This gateway is ready", w.Texts);
-                w.ChangeHost("\"Name\": \"TSGateway\", \"State\": \"Running\"", "\"Name\": \"TSGateway\", \"State\": \"Stopped\"");
-                w.Button("Check again").PerformClick();
-                Assert.True(Window.PumpUntil(() => w.Pill == "RD Gateway stopped"), w.Pill);
-                Assert.True(Window.PumpUntil(() => w.Texts.Contains("The RD Gateway service is not running")));
-            }
-        }
-        finally
-        {
-            File.Delete(Sys.ConfigPath);
-            if (!hadRoot) Directory.Delete(Sys.Root, true);
+            w.ChangeHost("\"AuthenticationPluginName\": \"native\"", "\"AuthenticationPluginName\": \"OTCred.RDG.Auth\"");
+            w.Open();
+            Assert.True(Window.PumpUntil(() => w.Pill == "Ready"), w.Pill);
+            Assert.Contains("This gateway is ready", w.Texts);
+            w.ChangeHost("\"Name\": \"TSGateway\", \"State\": \"Running\"", "\"Name\": \"TSGateway\", \"State\": \"Stopped\"");
+            w.Button("Check again").PerformClick();
+            Assert.True(Window.PumpUntil(() => w.Pill == "RD Gateway stopped"), w.Pill);
+            Assert.True(Window.PumpUntil(() => w.Texts.Contains("The RD Gateway service is not running")));
         }
     }
 

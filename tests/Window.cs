@@ -77,7 +77,9 @@ internal sealed class Window : IDisposable
 
     public Button Button(string text) { return All().OfType<UiButton>().First(b => b.Text == text && b.Visible); }
 
-    public string Details { get { return All().OfType<TextBox>().Single(t => t.AccessibleName == "Details").Text; } }
+    public string Details { get { return Field("Details").Text; } }
+
+    public TextBox Field(string name) { return All().OfType<TextBox>().Single(t => t.AccessibleName == name); }
 
     public string Pill { get { return All().OfType<Pill>().Single().Text; } }
 
@@ -110,5 +112,26 @@ internal sealed class Window : IDisposable
         answer.Dispose();
         if (Form != null && !Form.IsDisposed) { Form.Close(); Form.Dispose(); }
         File.Delete(HostFile);
+    }
+}
+
+/// <summary>A file of the host's, such as the policy, in place for one test; Dispose takes it away, with its folder if the test made it.</summary>
+internal sealed class Placed : IDisposable
+{
+    readonly string path, madeFolder;
+
+    public Placed(string path, string text)
+    {
+        this.path = path;
+        string folder = Path.GetDirectoryName(path);
+        if (!Directory.Exists(folder)) madeFolder = folder;
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(path, text);
+    }
+
+    public void Dispose()
+    {
+        File.Delete(path);
+        if (madeFolder != null) Directory.Delete(madeFolder, true);
     }
 }
