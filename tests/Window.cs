@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -79,6 +80,13 @@ internal sealed class Window : IDisposable
 
     public string Details { get { return Field("Details").Text; } }
 
+    /// <summary>Clicks a link, as the mouse does.</summary>
+    public void Link(string text)
+    {
+        LinkLabel link = All().OfType<LinkLabel>().Single(l => l.Text == text && l.Visible);
+        typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+    }
+
     public TextBox Field(string name) { return All().OfType<TextBox>().Single(t => t.AccessibleName == name); }
 
     public string Pill { get { return All().OfType<Pill>().Single().Text; } }
@@ -109,8 +117,9 @@ internal sealed class Window : IDisposable
 
     public void Dispose()
     {
-        answer.Dispose();
+        // Dialogs are still answered while the form closes, such as its "A task is still running".
         if (Form != null && !Form.IsDisposed) { Form.Close(); Form.Dispose(); }
+        answer.Dispose();
         File.Delete(HostFile);
     }
 }
