@@ -81,8 +81,7 @@ internal static class Sys
     for (int i = 0; i < json.Length; i++) { char ch = json[i];
       // A quote is escaped when an odd number of backslashes stands right before it; an even
       // number is escaped backslashes, so the quote still ends the string.
-      int slashes = 0; while (slashes < i && json[i-1-slashes] == '\\') slashes++;
-      if (ch == '"' && slashes % 2 == 0) instr = !instr;
+      if (ch == '"') { int slashes = 0; while (slashes < i && json[i-1-slashes] == '\\') slashes++; if (slashes % 2 == 0) instr = !instr; }
       if (instr) { sb.Append(ch); continue; }
       if (ch == '{' || ch == '[') { sb.Append(ch).Append("\r\n").Append(new string(' ', ++depth*2)); }
       else if (ch == '}' || ch == ']') { sb.Append("\r\n").Append(new string(' ', --depth*2)).Append(ch); }
