@@ -178,6 +178,10 @@ internal static class RdpSigner
                 throw new GatewayException("Unknown or missing signed setting: " + name);
             signed.Add(map[wire]);
         }
+        // Every secure setting in the file must be listed, since Sign signs all that are present.
+        for (int i = 0; i < Secure.GetLength(0); i++)
+            if (map.ContainsKey(Secure[i, 0]) && Array.IndexOf(names, Secure[i, 1]) < 0)
+                throw new GatewayException("Secure setting not covered by the signature: " + Secure[i, 0]);
         // Rebuilt from the stored signscope line as it appears in the file, so its exact text is
         // part of the signed content.
         var content = Encoding.Unicode.GetBytes(string.Join("\r\n", signed) + "\r\n" + map["signscope"] + "\r\n" + "\0");

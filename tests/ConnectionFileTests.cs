@@ -15,6 +15,7 @@ public class ConnectionFileTests
             string signed = RdpSigner.Sign("full address:s:pc01.example.com:3389\r\ngatewayhostname:s:rdg01.example.com\r\ngatewayusagemethod:i:1\r\nredirectclipboard:i:1\r\n", certificate);
             Assert.Equal(pki.Thumbprint, RdpSigner.Verify(signed).Thumbprint);
             Assert.ThrowsAny<CryptographicException>(() => RdpSigner.Verify(signed.Replace("redirectclipboard:i:1", "redirectclipboard:i:0")));
+            Assert.Throws<GatewayException>(() => RdpSigner.Verify(signed + "alternate shell:s:cmd.exe\r\n"));
         }
     }
 
