@@ -17,14 +17,14 @@ internal sealed partial class GatewayManager
         var results = new System.Collections.Generic.List<string>();
         bool ok = true;
 
-        // Runs an action that should be rejected. Returning normally counts as a failure; a
-        // GatewayException or any other exception counts as a pass, and the report names the other
-        // exception's type so an unexpected error is still visible.
+        // Runs an action that should be rejected. Only a GatewayException counts as a pass; returning
+        // normally or any other exception counts as a failure, and the report names that exception's
+        // type so an unrelated crash never reads as a refusal.
         Action<string, Action> Refused = (name, action) =>
         {
             try { action(); results.Add("FAIL  " + name + ": accepted"); ok = false; }
             catch (GatewayException) { results.Add("PASS  " + name); }
-            catch (Exception e) { results.Add("PASS  " + name + " (" + e.GetType().Name + ")"); }
+            catch (Exception e) { results.Add("FAIL  " + name + " (" + e.GetType().Name + "): " + e.Message); ok = false; }
         };
         // Runs a probe that should return true. An exception counts as a failure and its message
         // is added to the report line, so a crash can never read as a pass.
