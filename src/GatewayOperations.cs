@@ -214,9 +214,10 @@ internal sealed class GatewayOperations
                     case "ApplicationPoolIdentity": result.Add(@"IIS APPPOOL\" + poolName); break;
                     case "NetworkService": result.Add(@"NT AUTHORITY\NETWORK SERVICE"); break;
                     case "LocalSystem": result.Add(@"NT AUTHORITY\SYSTEM"); break;
-                    // SpecificUser is read from the pool's own element. If it were set only in the
-                    // defaults, pool would be null here.
-                    case "SpecificUser": result.Add(pool.GetAttribute("userName")); break;
+                    // SpecificUser's userName is read from the pool, then from applicationPoolDefaults,
+                    // like identityType.
+                    case "SpecificUser": result.Add(pool != null && pool.HasAttribute("userName") ? pool.GetAttribute("userName")
+                        : processDefaults != null ? processDefaults.GetAttribute("userName") : ""); break;
                     default: throw new GatewayException("Unsupported RPC worker identity: " + identity);
                 }
             }
