@@ -193,9 +193,9 @@ internal static class Sys
   public static string Capture(string exe, string arguments)
   {
     var si = new ProcessStartInfo(exe, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-    // Stderr is drained even though it is discarded, so a chatty child cannot stall on a full
-    // pipe. The read order can still block if stderr fills up before stdout ends.
-    using (var p = Process.Start(si)) { var output = p.StandardOutput.ReadToEnd(); p.StandardError.ReadToEnd(); p.WaitForExit(); return output; }
+    // Stderr is drained alongside stdout even though it is discarded, so a chatty child cannot
+    // stall on either full pipe.
+    using (var p = Process.Start(si)) { var error = p.StandardError.ReadToEndAsync(); var output = p.StandardOutput.ReadToEnd(); error.Wait(); p.WaitForExit(); return output; }
   }
   /// <summary>
   /// Embedded quotes are removed rather than escaped, so a value cannot close the quoting early and
