@@ -158,14 +158,16 @@ internal static class GatewayUpdate
         }
         catch (WebException exception)
         {
-            HttpWebResponse response = exception.Response as HttpWebResponse;
-            // Only a 404 maps to "nothing published"; any other HTTP or network failure surfaces
-            // as GatewayException.
-            if (response != null && response.StatusCode == HttpStatusCode.NotFound)
+            using (HttpWebResponse response = exception.Response as HttpWebResponse)
             {
-                return null;
+                // Only a 404 maps to "nothing published"; any other HTTP or network failure
+                // surfaces as GatewayException. The error response is disposed either way.
+                if (response != null && response.StatusCode == HttpStatusCode.NotFound)
+                {
+                    return null;
+                }
+                throw new GatewayException("Update check failed: " + exception.Message);
             }
-            throw new GatewayException("Update check failed: " + exception.Message);
         }
     }
 
