@@ -365,6 +365,7 @@ sealed partial class GatewayManager : Form, IMessageFilter {
                 offer = GatewayUpdate.FetchOffer();
                 offerError = "";
             } catch (Exception ex) {
+                offer = null;
                 offerError = FirstLine(ex.Message);
                 throw;
             } finally {
