@@ -12,9 +12,9 @@ sealed partial class GatewayManager
 {
 	GatewayManager()
 	{
-		// Ui.K is the device-pixel scale taken from the screen DPI, never below 1; at 144 DPI it
-		// is 1.5. A forced scale keeps whatever K was set before this constructor ran.
-		if (!scaleForced) { using (var probe = CreateGraphics()) Ui.K = Math.Max(1f, probe.DpiX / 96f); }
+		// Ui.Scale is the device-pixel scale taken from the screen DPI, never below 1; at 144 DPI it
+		// is 1.5. A forced scale keeps whatever Scale was set before this constructor ran.
+		if (!scaleForced) { using (var probe = CreateGraphics()) Ui.Scale = Math.Max(1f, probe.DpiX / 96f); }
 		AutoScaleMode = AutoScaleMode.None; // every pixel below is already in device pixels
 		actions = new List<Button>(); nav = new Dictionary<string, NavItem>(); focusHooked = new HashSet<Control>();
 		output = new TextBox(); activity = new Label(); computerName = new Label(); computerCaption = new Label(); statusPill = new Pill();
@@ -37,7 +37,7 @@ sealed partial class GatewayManager
 		StartPosition = FormStartPosition.CenterScreen;
 		var wa = Screen.FromPoint(Cursor.Position).WorkingArea;
 		// The window starts at 1120×820 scaled, but never more than 94% of the working area of the
-		// screen under the cursor, so on a 1366×728 area at K=1 it opens at 1120×684.
+		// screen under the cursor, so on a 1366×728 area at Scale 1 it opens at 1120×684.
 		Size = new Size(Math.Min(Ui.S(1120), (int)(wa.Width * .94)), Math.Min(Ui.S(820), (int)(wa.Height * .94)));
 		// The minimum size is capped at the working area so a small screen can still hold the
 		// window.

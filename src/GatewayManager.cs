@@ -90,13 +90,13 @@ internal sealed partial class GatewayManager : Form, IMessageFilter {
   if (!preview && !Sys.IsAdmin()){
    // The DPI factor is set here only so this error dialog is sized correctly, because no form
    // exists yet.
-   using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) Ui.K = Math.Max(1f, g.DpiX / 96f);
+   using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) Ui.Scale = Math.Max(1f, g.DpiX / 96f);
    UiDialog.Show(null, "Run RD Gateway Manager as administrator", "Right-click OT Cred RD Gateway Manager and choose Run as administrator.", UiDialog.Tone.Error, "Close", null);
    return 1;
   }
   float scale;
   if (preview && args.Length > 5 && float.TryParse(args[5], NumberStyles.Float, CultureInfo.InvariantCulture, out scale) && scale >= 1f && scale <= 3f){
-   Ui.K = Ui.FK = scale;
+   Ui.Scale = Ui.FontScale = scale;
    scaleForced = true;
   }
   if (preview && args.Length > 6){
