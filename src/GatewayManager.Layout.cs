@@ -22,12 +22,12 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
 
         Panel header = new Panel(); header.Dock = DockStyle.Top; header.Height = Ui.S(38); header.BackColor = Ui.Card;
         Label title = new Label(); title.Text = "Details"; title.Font = Ui.Semi(10); title.ForeColor = Ui.Ink;
-        title.AutoSize = true; title.UseMnemonic = false; title.Location = new Point(Ui.S(12), Ui.S(SetupListAll));
+        title.AutoSize = true; title.UseMnemonic = false; title.Location = new Point(Ui.S(12), Ui.S(10));
 
         Label hint = new Label(); hint.Text = "Output of the tasks run in this window. A copy is kept in manager.log.";
         hint.Font = Ui.Text(9); hint.ForeColor = Ui.Muted; hint.AutoSize = true; hint.AutoEllipsis = true; hint.UseMnemonic = false;
         FlowLayoutPanel links = new FlowLayoutPanel(); links.Dock = DockStyle.Right; links.AutoSize = true; links.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        links.WrapContents = false; links.BackColor = Ui.Card; links.Padding = Ui.P(0, SetupListAll, 4, 0);
+        links.WrapContents = false; links.BackColor = Ui.Card; links.Padding = Ui.P(0, 10, 4, 0);
         Action<string, Action> Link = (text, act) => { LinkLabel l = new LinkLabel(); l.Text = text; l.AutoSize = true; l.Font = Ui.Semi(9.5f);
             l.LinkColor = Ui.Blue; l.ActiveLinkColor = Ui.BlueDown; l.LinkBehavior = LinkBehavior.HoverUnderline;
             l.Margin = Ui.P(12, 0, 0, 0); l.TabStop = false; l.UseMnemonic = false; l.LinkClicked += (_, __) => act(); links.Controls.Add(l); };
@@ -38,7 +38,7 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
         header.Controls.Add(title); header.Controls.Add(hint); header.Controls.Add(links);
         // The hint is placed after every header resize because its width depends on where the
         // docked links end up.
-        header.Resize += (_, __) => { hint.Location = new Point(title.Right + Ui.S(SetupListAll), Ui.S(12));
+        header.Resize += (_, __) => { hint.Location = new Point(title.Right + Ui.S(10), Ui.S(12));
             // AutoSize is turned off so the fixed width lets AutoEllipsis trim the text. Max(0, …)
             // keeps the width from going negative when the header is narrower than title plus
             // links.
@@ -94,16 +94,16 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
     {
         foreach (TextBox t in new[] { fqdn, backend, user, clients, cfName })
         {
-            t.Font = Ui.Body; t.Margin = Ui.P(0, 2, SetupListAll, 14); t.Tag = "field";
+            t.Font = Ui.Body; t.Margin = Ui.P(0, 2, 10, 14); t.Tag = "field";
         }
         // This runs after the loop so "wide" replaces the "field" tag it set.
         clients.Tag = "wide";
-        wizComputerInput.Font = Ui.Body; wizComputerInput.Margin = Ui.P(0, 6, SetupListAll, 8); wizComputerInput.Tag = "field";
+        wizComputerInput.Font = Ui.Body; wizComputerInput.Margin = Ui.P(0, 6, 10, 8); wizComputerInput.Tag = "field";
         wizComputerInput.KeyDown += (_, e) => { if (e.KeyCode == Keys.Return) { AddComputer(); e.SuppressKeyPress = true; } };
         foreach (ComboBox c in new[] { certificates, backups, wizCerts, cfComputer, wizName })
         {
             c.DropDownStyle = ComboBoxStyle.DropDownList; c.FlatStyle = FlatStyle.Flat; c.Font = Ui.Body;
-            c.Margin = Ui.P(0, 2, SetupListAll, 14); c.Tag = "field";
+            c.Margin = Ui.P(0, 2, 10, 14); c.Tag = "field";
         }
         // This must come after the loop, which made every combo a drop-down list. It lets the
         // gateway address be typed as well as picked.
@@ -123,7 +123,7 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
 
         wizComputers.Font = Ui.Body; wizComputers.BorderStyle = BorderStyle.FixedSingle;
         wizComputers.IntegralHeight = false; wizComputers.Height = Ui.S(120);
-        wizComputers.Margin = Ui.P(0, 4, SetupListAll, 14); wizComputers.Tag = "field";
+        wizComputers.Margin = Ui.P(0, 4, 10, 14); wizComputers.Tag = "field";
         foreach (CheckBox c in new[] { restrict, signRdp })
         { c.AutoSize = true; c.Font = Ui.Body; c.Margin = Ui.P(0, 2, 0, 12); c.Tag = "fill"; c.UseMnemonic = false; }
         restrict.Text = "Accept connections only from these addresses"; restrict.Checked = true;
@@ -131,7 +131,7 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
         restrict.CheckedChanged += (_, __) => clients.Enabled = restrict.Checked;
         signRdp.Text = "Sign the file with the gateway certificate"; signRdp.Checked = true;
         deviceOptions.AutoSize = true; deviceOptions.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        deviceOptions.WrapContents = true; deviceOptions.Margin = Ui.P(0, 0, 0, SetupListAll);
+        deviceOptions.WrapContents = true; deviceOptions.Margin = Ui.P(0, 0, 0, 10);
         deviceOptions.Padding = Padding.Empty; deviceOptions.Tag = "fill";
         foreach (string[] d in new[] { new[] { "clipboard", "Clipboard" }, new[] { "drives", "Drives and file copy" },
             new[] { "printers", "Printers" }, new[] { "smartcards", "Smart cards" }, new[] { "ports", "COM ports" },
@@ -140,7 +140,7 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
         {
             CheckBox c = new CheckBox(); c.Text = d[1]; c.AutoSize = true; c.Font = Ui.Body;
             // Each box is stored under its key in redirect, and its text is only the label shown.
-            c.Margin = Ui.P(0, 2, 22, SetupListAll); c.UseMnemonic = false; redirect[d[0]] = c; deviceOptions.Controls.Add(c);
+            c.Margin = Ui.P(0, 2, 22, 10); c.UseMnemonic = false; redirect[d[0]] = c; deviceOptions.Controls.Add(c);
         }
         profiles.ReadOnly = true; profiles.AllowUserToAddRows = false; profiles.AllowUserToDeleteRows = false;
         profiles.AllowUserToResizeRows = false; profiles.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
@@ -153,7 +153,7 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
         profiles.ColumnHeadersDefaultCellStyle.Font = Ui.Semi(9.5f);
         profiles.ColumnHeadersDefaultCellStyle.Padding = Ui.P(8, 0, 8, 0);
         profiles.DefaultCellStyle.Font = Ui.Body; profiles.DefaultCellStyle.Padding = Ui.P(8, 0, 8, 0);
-        profiles.RowTemplate.Height = Ui.S(32); profiles.Margin = Ui.P(0, 4, 0, SetupListAll);
+        profiles.RowTemplate.Height = Ui.S(32); profiles.Margin = Ui.P(0, 4, 0, 10);
         foreach (string h in new[] { "For", "Computer", "Created", "ID" }) profiles.Columns.Add(h, h);
         profiles.Columns[0].FillWeight = 28; profiles.Columns[1].FillWeight = 24;
         profiles.Columns[2].FillWeight = 20; profiles.Columns[3].FillWeight = 28;
@@ -438,7 +438,7 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
     Control MarkedList(string[] items, bool numbered, Color color)
     {
         TableLayoutPanel list = new TableLayoutPanel { ColumnCount = 2, AutoSize = true,
-            AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = Ui.P(0, 0, 0, SetupListAll), BackColor = Ui.Card, Tag = "fill" };
+            AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = Ui.P(0, 0, 0, 10), BackColor = Ui.Card, Tag = "fill" };
         // Numbered lists need a wider first column than bullets.
         list.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, numbered ? Ui.S(26) : Ui.S(20)));
         list.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));

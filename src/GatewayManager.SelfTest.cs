@@ -267,7 +267,7 @@ internal sealed partial class GatewayManager
                 }
                 // The nine redirect controls match the nine default device options checked above.
                 return form.nav.Count == 5 && form.redirect.Count == 9
-                       && form.actions.Count >= SetupListAll;
+                       && form.actions.Count >= 10;
             }
         });
 
