@@ -283,7 +283,7 @@ sealed partial class GatewayManager : Form, IMessageFilter
                 try
                 {
                     ManagementObject gw = Sys.Gateway();
-                    s.Active = Sys.Prop(gw, "AuthenticationPluginName") == "OTCred.RDG.Auth";
+                    s.Active = Sys.Prop(gw, "AuthenticationPluginName") == Sys.AuthProg;
                     s.CertThumbprint = Sys.CertHashText(gw);
                 }
                 catch { }

@@ -248,7 +248,7 @@ internal sealed class GatewayOperations
         List<object> files = new List<object>();
         List<object> acls = new List<object>();
         int counter = 0;
-        foreach (string key in Sys.ProjectKeys.Concat(new[] { @"SYSTEM\CurrentControlSet\Services\EventLog\Application\OTCredRDGateway" }))
+        foreach (string key in Sys.ProjectKeys.Concat(new[] { Sys.EventSourceKey }))
         {
             // File names are numbered by position in the key list. The entry is recorded even when
             // the key is missing, so Restore can delete a key that did not exist before.
@@ -257,7 +257,7 @@ internal sealed class GatewayOperations
             if (existed) Sys.RegExport(key, Path.Combine(backup, fileName));
             registry.Add(new Dictionary<string, object> { { "Key", key }, { "Existed", existed }, { "File", fileName } });
         }
-        string previous = Sys.RegDefault(@"SOFTWARE\Classes\CLSID\{D339BF30-EBDE-46E5-B055-3F230423A671}\InprocServer32");
+        string previous = Sys.RegDefault(@"SOFTWARE\Classes\CLSID\" + Sys.AuthClsid + @"\InprocServer32");
         if (previous != null && File.Exists(previous))
         {
             File.Copy(previous, Path.Combine(backup, "previous-OTCredRDGateway.dll"));
@@ -488,7 +488,7 @@ internal sealed class GatewayOperations
         string auth = Sys.Prop(gw, "AuthenticationPluginName"), pol = Sys.Prop(gw, "AuthorizationPluginName");
         // Only the native plug-ins or this tool's own plug-ins may be active; anything else stops
         // Install before the backup.
-        bool freshPlugins = (auth == "native" || auth == "OTCred.RDG.Auth") && (pol == "native" || pol == "OTCred.RDG.Policy");
+        bool freshPlugins = (auth == "native" || auth == Sys.AuthProg) && (pol == "native" || pol == Sys.PolicyProg);
         if (!freshPlugins)
         {
             if (auth.StartsWith("Gartavo.", StringComparison.OrdinalIgnoreCase))
@@ -523,8 +523,8 @@ internal sealed class GatewayOperations
             Log("Policy created: " + Sys.ConfigPath);
         }
 
-        string authKey = @"SOFTWARE\Classes\CLSID\{D339BF30-EBDE-46E5-B055-3F230423A671}\InprocServer32";
-        string policyKey = @"SOFTWARE\Classes\CLSID\{5BCD1963-47A8-421A-9AEA-5AE44708CCD0}\InprocServer32";
+        string authKey = @"SOFTWARE\Classes\CLSID\" + Sys.AuthClsid + @"\InprocServer32";
+        string policyKey = @"SOFTWARE\Classes\CLSID\" + Sys.PolicyClsid + @"\InprocServer32";
         bool comRegistered = Sys.KeyExists(authKey);
         bool policyClsidRegistered = Sys.KeyExists(policyKey);
         // Exactly one of the two CLSIDs being registered means an interrupted earlier run.
@@ -576,7 +576,7 @@ internal sealed class GatewayOperations
 
     private static void RegisterEventSource(string dll)
     {
-        using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\EventLog\Application\OTCredRDGateway"))
+        using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Sys.EventSourceKey))
         {
             k.SetValue("EventMessageFile", dll, RegistryValueKind.ExpandString);
             // Only the listed event types are registered for the source, with the DLL as message
@@ -605,7 +605,7 @@ internal sealed class GatewayOperations
         if (!Sys.ServiceExists("TSGateway") || !PolicyExists) throw new GatewayException("Run Install first.");
         Dictionary<string, object> p = ReadPolicy();
         if (!PolicyMatches(p, s)) throw new GatewayException("These settings do not match the installed policy. Use 'Load installed policy' first.");
-        foreach (string clsid in new[] { "{D339BF30-EBDE-46E5-B055-3F230423A671}", "{5BCD1963-47A8-421A-9AEA-5AE44708CCD0}" })
+        foreach (string clsid in new[] { Sys.AuthClsid, Sys.PolicyClsid })
         {
             string dllPath = Path.GetFullPath(Sys.RegDefault(@"SOFTWARE\Classes\CLSID\" + clsid + @"\InprocServer32") ?? "");
             // Both CLSIDs must point at the expected DLL name under the install root, and the
@@ -646,11 +646,11 @@ internal sealed class GatewayOperations
         }
         try
         {
-            Sys.Call(g, "SetAuthenticationPlugin", "OTCred.RDG.Auth");
-            Sys.Call(g, "SetAuthorizationPlugin", "OTCred.RDG.Policy");
+            Sys.Call(g, "SetAuthenticationPlugin", Sys.AuthProg);
+            Sys.Call(g, "SetAuthorizationPlugin", Sys.PolicyProg);
             Sys.Call(g, "RecycleRpcApplicationPools");
             ManagementObject refreshed = Sys.Gateway();
-            if (Sys.Prop(refreshed, "AuthenticationPluginName") != "OTCred.RDG.Auth" || Sys.Prop(refreshed, "AuthorizationPluginName") != "OTCred.RDG.Policy")
+            if (Sys.Prop(refreshed, "AuthenticationPluginName") != Sys.AuthProg || Sys.Prop(refreshed, "AuthorizationPluginName") != Sys.PolicyProg)
                 throw new GatewayException("Plug-in activation verification failed.");
         }
         catch
@@ -676,7 +676,7 @@ internal sealed class GatewayOperations
         foreach (string key in Sys.ProjectKeys.Where(Sys.KeyExists))
             Sys.GrantRegistryRead(key, workers);
         string ledger = Sys.Str(ReadPolicy(), "ledger");
-        string dllPath = Sys.RegDefault(@"SOFTWARE\Classes\CLSID\{D339BF30-EBDE-46E5-B055-3F230423A671}\InprocServer32");
+        string dllPath = Sys.RegDefault(@"SOFTWARE\Classes\CLSID\" + Sys.AuthClsid + @"\InprocServer32");
         foreach (string worker in workers)
         {
             Sys.GrantFile(Sys.ConfigPath, worker, FileSystemRights.Read, false);
@@ -752,7 +752,7 @@ internal sealed class GatewayOperations
         // Keep the previous token tool in the backup.
         if (File.Exists(Sys.InstalledToken)) File.Copy(Sys.InstalledToken, Path.Combine(backup, "previous-OTCredToken.exe"), true);
         File.Copy(PayloadFile("OTCredToken.exe"), Sys.InstalledToken, true);
-        foreach (string clsid in new[] { "{D339BF30-EBDE-46E5-B055-3F230423A671}", "{5BCD1963-47A8-421A-9AEA-5AE44708CCD0}" })
+        foreach (string clsid in new[] { Sys.AuthClsid, Sys.PolicyClsid })
         {
             string clsidKey = @"SOFTWARE\Classes\CLSID\" + clsid + @"\InprocServer32";
             // Both CLSIDs must already exist; this only re-points their InprocServer32 paths.
@@ -1201,7 +1201,7 @@ internal sealed class GatewayOperations
 
     public static bool GartavoGatewayPresent()
     {
-        string regDll = Sys.RegDefault(@"SOFTWARE\Classes\CLSID\{D339BF30-EBDE-46E5-B055-3F230423A671}\InprocServer32") ?? "";
+        string regDll = Sys.RegDefault(@"SOFTWARE\Classes\CLSID\" + Sys.AuthClsid + @"\InprocServer32") ?? "";
         // The old gateway is detected by its ProgID, its vendor key, or a registered DLL path that
         // contains an \Orvix\ folder.
         return Sys.KeyExists(@"SOFTWARE\Classes\Gartavo.RDG.Auth") || Sys.KeyExists(@"SOFTWARE\Gartavo") || regDll.IndexOf(@"\Orvix\", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -1225,7 +1225,7 @@ internal sealed class GatewayOperations
         Sys.ProtectFolder(archive);
         File.WriteAllText(Path.Combine(archive, "gateway-selection.json"),
             Sys.ToJson(new Dictionary<string, object> { { "Computer", Environment.MachineName }, { "Time", DateTime.UtcNow.ToString("o") }, { "AuthenticationPluginName", oldAuthentication }, { "AuthorizationPluginName", oldAuthorization }, { "CertHash", Sys.CertHashText(gw) } }));
-        List<string> keys = new List<string> { @"SOFTWARE\Classes\CLSID\{D339BF30-EBDE-46E5-B055-3F230423A671}", @"SOFTWARE\Classes\CLSID\{5BCD1963-47A8-421A-9AEA-5AE44708CCD0}", @"SOFTWARE\Classes\Gartavo.RDG.Auth", @"SOFTWARE\Classes\Gartavo.RDG.Policy", @"SOFTWARE\Microsoft\Terminal Server Gateway\Authentication plug-ins\Gartavo.RDG.Auth", @"SOFTWARE\Microsoft\Terminal Server Gateway\Authorization plug-ins\Gartavo.RDG.Policy", @"SOFTWARE\Gartavo" };
+        List<string> keys = new List<string> { @"SOFTWARE\Classes\CLSID\" + Sys.AuthClsid, @"SOFTWARE\Classes\CLSID\" + Sys.PolicyClsid, @"SOFTWARE\Classes\Gartavo.RDG.Auth", @"SOFTWARE\Classes\Gartavo.RDG.Policy", @"SOFTWARE\Microsoft\Terminal Server Gateway\Authentication plug-ins\Gartavo.RDG.Auth", @"SOFTWARE\Microsoft\Terminal Server Gateway\Authorization plug-ins\Gartavo.RDG.Policy", @"SOFTWARE\Gartavo" };
         using (RegistryKey logs = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\EventLog\Application"))
             if (logs != null) keys.AddRange(logs.GetSubKeyNames().Where(n => n.StartsWith("Gartavo", StringComparison.OrdinalIgnoreCase)).Select(n => @"SYSTEM\CurrentControlSet\Services\EventLog\Application\" + n));
         int counter = 0;
@@ -1238,7 +1238,7 @@ internal sealed class GatewayOperations
         }
         List<string[]> oldTasks = GartavoTasks();
         foreach (string[] task in oldTasks) { File.WriteAllText(Path.Combine(archive, "task-" + Regex.Replace(task[1], @"[^\w.-]", "_") + ".xml"), task[2], Encoding.Unicode); Log("Archived task " + task[0]); }
-        string oldDll = Sys.RegDefault(@"SOFTWARE\Classes\CLSID\{D339BF30-EBDE-46E5-B055-3F230423A671}\InprocServer32");
+        string oldDll = Sys.RegDefault(@"SOFTWARE\Classes\CLSID\" + Sys.AuthClsid + @"\InprocServer32");
         Log("Old plug-in DLL: " + (oldDll ?? "(not registered)"));
         // Native plug-ins are selected before anything is deleted, so the gateway never points at
         // a removed DLL.
@@ -1383,7 +1383,7 @@ internal sealed class GatewayOperations
         });
         section("Signatures", delegate()
         {
-            string[] watched = { Sys.RegDefault(@"SOFTWARE\Classes\CLSID\{D339BF30-EBDE-46E5-B055-3F230423A671}\InprocServer32"), Sys.InstalledToken, Sys.InstalledManager };
+            string[] watched = { Sys.RegDefault(@"SOFTWARE\Classes\CLSID\" + Sys.AuthClsid + @"\InprocServer32"), Sys.InstalledToken, Sys.InstalledManager };
             // Paths that are null or missing are left out of the signature section.
             return watched.Where(p => p != null && File.Exists(p)).Select(p => new Dictionary<string, object> { { "Path", p }, { "SHA256", Sys.Sha256(p) }, { "SignedByGartavo", Sys.SignedByGartavo(p) } }).ToArray();
         });
