@@ -71,12 +71,12 @@ sealed partial class GatewayManager : Form, IMessageFilter {
         // The default file name is the person plus the first DNS label of the computer, with
         // everything except word characters, hyphens and spaces removed. For example, "Ravi -
         // laptop" and "work-pc.company.com" give "Ravi - laptop - work-pc".
-        string computer = Regex.Replace(who + " - " + computerFqdn.Split('.')[0], @"[^\w\- ]", "").Trim();
+        string fileName = Regex.Replace(who + " - " + computerFqdn.Split('.')[0], @"[^\w\- ]", "").Trim();
         string path;
         using (var dialog = new SaveFileDialog {
             Title = "Save the connection file",
             Filter = "Remote Desktop connection|*.rdp",
-            FileName = computer + ".rdp",
+            FileName = fileName + ".rdp",
             InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop)
         }) {
             if (dialog.ShowDialog(this) != DialogResult.OK) {

@@ -33,7 +33,7 @@ sealed partial class GatewayManager : Form, IMessageFilter
             // Marks the sample issuer as a certificate authority with no path-length limit, so it
             // can sign the wildcard leaf below.
             ca.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-            using (X509Certificate2 server = ca.CreateSelfSigned(DateTimeOffset.Now.AddYears(-1),
+            using (X509Certificate2 issuer = ca.CreateSelfSigned(DateTimeOffset.Now.AddYears(-1),
                                                                  DateTimeOffset.Now.AddYears(5)))
             {
                 CertificateRequest req = new CertificateRequest("CN=*.example.com", leaf,
@@ -45,7 +45,7 @@ sealed partial class GatewayManager : Form, IMessageFilter
                 // CertificateRequest.Create refuses a validity window that runs past the issuer's
                 // own, so the issuer's five-year lifetime has to cover the leaf's end. The
                 // returned leaf carries no private key.
-                wildcard = req.Create(server, DateTimeOffset.Now.AddDays(-60),
+                wildcard = req.Create(issuer, DateTimeOffset.Now.AddDays(-60),
                     new DateTimeOffset(2027, 8, 31, 12, 0, 0, TimeSpan.Zero), new byte[] {1, 35, 69, 103});
             }
         }

@@ -892,11 +892,11 @@ internal sealed class GatewayOperations
         // IndexOutOfRangeException.
         string[] parts = user.Split('\\');
         string kind = permanent ? "permanent " : "rdp ";
-        string encoded = kind + Sys.Quote(Sys.ConfigPath) + " " + Sys.Quote(parts[0]) + " " + Sys.Quote(parts[1]) + " " + Sys.Quote(backend) + " \"*\" --protected-file " + Sys.Quote(output);
-        List<string> coreLog = new List<string>();
-        RunToken(encoded, "RDP file issuance failed. Check the gateway user and backend against the installed policy.", coreLog);
+        string arguments = kind + Sys.Quote(Sys.ConfigPath) + " " + Sys.Quote(parts[0]) + " " + Sys.Quote(parts[1]) + " " + Sys.Quote(backend) + " \"*\" --protected-file " + Sys.Quote(output);
+        List<string> tokenOutput = new List<string>();
+        RunToken(arguments, "RDP file issuance failed. Check the gateway user and backend against the installed policy.", tokenOutput);
         // Name permanent RDP profiles so the Maintenance list says what each one is for.
-        Match created = coreLog.Select(l => Regex.Match(l, "Permanent profile created: ([0-9a-f]{32})")).FirstOrDefault(m => m.Success);
+        Match created = tokenOutput.Select(l => Regex.Match(l, "Permanent profile created: ([0-9a-f]{32})")).FirstOrDefault(m => m.Success);
         if (created != null)
         {
             Dictionary<string, object> updated = ReadPolicy();

@@ -12,11 +12,11 @@ internal sealed class GatewaySettings {
 
     // The policy's redirection defaults: only clipboard and audio playback ride along.
     public static Dictionary<string, bool> DefaultRedirections() {
-        Dictionary<string, bool> source = new Dictionary<string, bool>();
+        Dictionary<string, bool> defaults = new Dictionary<string, bool>();
         // Only clipboard and audioPlayback default to true; every other redirection defaults to
         // false.
-        foreach (string k in RedirectionNames) source[k] = (k == "clipboard" || k == "audioPlayback");
-        return source;
+        foreach (string k in RedirectionNames) defaults[k] = (k == "clipboard" || k == "audioPlayback");
+        return defaults;
     }
 
     public static string SettingsPath { get { return Path.Combine(Sys.StateRoot, "gateway-settings.json"); } }

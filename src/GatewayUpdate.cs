@@ -78,12 +78,12 @@ internal static class GatewayUpdate
         {
             throw new GatewayException("Invalid update offer.");
         }
-        Func<string, string> S = (name) =>
+        Func<string, string> Field = (name) =>
         {
             object value;
             return doc.TryGetValue(name, out value) ? value as string : null;
         };
-        string rawVersion = S("version");
+        string rawVersion = Field("version");
         if (rawVersion == null || !Regex.IsMatch(rawVersion, @"^\d{1,5}\.\d{1,5}\.\d{1,5}\.\d{1,5}$"))
         {
             // Four dot-separated parts of at most five digits each, so new Version below never
@@ -95,21 +95,21 @@ internal static class GatewayUpdate
         // The file name is derived from the version, not taken from the offer, so a mismatching
         // "file" or "url" field is rejected rather than used.
         offer.File = "OTCredRDGatewaySetup-" + offer.VersionText + "-x64.exe";
-        if (S("platform") != "rdgateway")
+        if (Field("platform") != "rdgateway")
         {
             throw new GatewayException("Update offer is not for OT Cred RD Gateway.");
         }
         // "file" and "url" are optional; when present they must equal the derived name and path
         // exactly.
-        if (doc.ContainsKey("file") && S("file") != offer.File)
+        if (doc.ContainsKey("file") && Field("file") != offer.File)
         {
             throw new GatewayException("Update file name does not match its version.");
         }
-        if (doc.ContainsKey("url") && S("url") != "/download/" + offer.File)
+        if (doc.ContainsKey("url") && Field("url") != "/download/" + offer.File)
         {
             throw new GatewayException("Update URL is not the OT Cred download path.");
         }
-        string hash = S("sha256");
+        string hash = Field("sha256");
         if (hash == null || !Regex.IsMatch(hash, @"^[0-9a-fA-F]{64}$"))
         {
             throw new GatewayException("Invalid update SHA-256.");
