@@ -284,10 +284,9 @@ internal sealed partial class GatewayManager : Form, IMessageFilter
             if (c is ButtonBase || c is TextBoxBase || c is ComboBox || c is ListBox || c is LinkLabel || c is DataGridView)
                 if (focusHooked.Add(c))
                 {
-                    Control focused = c;
                     if (onFocus == null)
                         onFocus = (s, e) => { if (Control.MouseButtons == 0) EnsureVisible((Control)s); };
-                    focused.GotFocus += onFocus;
+                    c.GotFocus += onFocus;
                 }
             // Grids and combo boxes are not walked, so their inner child controls get no hook.
             if (c.HasChildren && !(c is DataGridView) && !(c is ComboBox)) AttachFocusScroll(c);

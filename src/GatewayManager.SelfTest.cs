@@ -14,7 +14,7 @@ internal sealed partial class GatewayManager
     // TLS defaults and the window's pages. Writes one line per check to the report.
     static int SelfTest(string report, string unsignedPayload)
     {
-        var results = new System.Collections.Generic.List<string>();
+        var results = new List<string>();
         bool ok = true;
 
         // Runs an action that should be rejected. Only a GatewayException counts as a pass; returning

@@ -178,7 +178,7 @@ sealed partial class GatewayManager : Form, IMessageFilter
         {
             foreach (string[] row in new GatewayOperations(null, packageDirectory).Profiles())
             {
-                profiles.Rows.Add((object[])row);
+                profiles.Rows.Add(row);
             }
         }
         catch (Exception e)

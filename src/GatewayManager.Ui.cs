@@ -52,7 +52,7 @@ sealed partial class GatewayManager
 		computerName.Text = Environment.MachineName; computerName.Font = Ui.Semi(12.5f); computerName.ForeColor = Ui.Ink; computerName.AutoSize = false; computerName.AutoEllipsis = true; computerName.UseMnemonic = false;
 		// A fixed height taken from a tall-and-descending sample keeps the ellipsised name on one
 		// line at any font scale.
-		computerName.Height = System.Windows.Forms.TextRenderer.MeasureText("Ag", computerName.Font).Height + Ui.S(2);
+		computerName.Height = TextRenderer.MeasureText("Ag", computerName.Font).Height + Ui.S(2);
 		statusPill.Click += (s, e) => ShowPage("Start");
 		topBar.Controls.Add(computerCaption); topBar.Controls.Add(computerName); topBar.Controls.Add(statusPill);
 		topBar.Resize += (s, e) => LayoutTopBar(); statusPill.SizeChanged += (s, e) => LayoutTopBar();
@@ -106,12 +106,12 @@ sealed partial class GatewayManager
 		ApplyCompact();
 		ShowPage("Start"); detailsLink.TabStop = false; ActiveControl = nav["Start"];
 		HandleCreated += (s, e) => Ui.TitleBar(this);
-		Microsoft.Win32.UserPreferenceChangedEventHandler themeChanged =
+		UserPreferenceChangedEventHandler themeChanged =
 			(s, e) => { if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(ReTheme)); };
-		Microsoft.Win32.SystemEvents.UserPreferenceChanged += themeChanged;
+		SystemEvents.UserPreferenceChanged += themeChanged;
 		// SystemEvents is static and keeps its handlers alive, so the handler is removed on close
 		// to let the form be released.
-		FormClosed += (s, e) => Microsoft.Win32.SystemEvents.UserPreferenceChanged -= themeChanged;
+		FormClosed += (s, e) => SystemEvents.UserPreferenceChanged -= themeChanged;
 		if (!preview)
 		{
 			Application.AddMessageFilter(this);

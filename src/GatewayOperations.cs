@@ -999,7 +999,7 @@ internal sealed class GatewayOperations
         X509Certificate2 certificate = Sys.MachineCertificate(thumbprint);
         if (!certificate.HasPrivateKey || certificate.NotAfter <= DateTime.Now || certificate.NotBefore > DateTime.Now)
             throw new GatewayException("The signing certificate needs a private key and must be valid now.");
-        var ekus = certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>().SelectMany(e => e.EnhancedKeyUsages.Cast<System.Security.Cryptography.Oid>().Select(o => o.Value)).ToList();
+        var ekus = certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>().SelectMany(e => e.EnhancedKeyUsages.Cast<Oid>().Select(o => o.Value)).ToList();
         // A certificate without EKUs is accepted. Otherwise it must allow server authentication or
         // code signing.
         if (ekus.Count > 0 && !ekus.Contains("1.3.6.1.5.5.7.3.1") && !ekus.Contains("1.3.6.1.5.5.7.3.3"))
@@ -1017,7 +1017,7 @@ internal sealed class GatewayOperations
             throw new GatewayException("Signing with " + certificate.Subject + " failed: " + ex.Message +
                 " Check that the certificate's private key is available on this computer.");
         }
-        Sys.ReplaceKeepAcl(path, signed, System.Text.Encoding.Unicode);
+        Sys.ReplaceKeepAcl(path, signed, Encoding.Unicode);
         Log("RDP file signed. mstsc shows the publisher as " + certificate.GetNameInfo(X509NameType.SimpleName, false) + ".");
     }
 
@@ -1300,8 +1300,8 @@ internal sealed class GatewayOperations
         Invoke(folder, "DeleteTask", path.Substring(slash + 1), 0);
     }
 
-    private static object Invoke(object target, string method, params object[] args) { return target.GetType().InvokeMember(method, System.Reflection.BindingFlags.InvokeMethod, null, target, args); }
-    private static object Get(object target, string property) { return target.GetType().InvokeMember(property, System.Reflection.BindingFlags.GetProperty, null, target, null); }
+    private static object Invoke(object target, string method, params object[] args) { return target.GetType().InvokeMember(method, BindingFlags.InvokeMethod, null, target, args); }
+    private static object Get(object target, string property) { return target.GetType().InvokeMember(property, BindingFlags.GetProperty, null, target, null); }
 
     // ------------------------------------------------------------ diagnostics appendix
 

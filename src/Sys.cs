@@ -99,7 +99,7 @@ internal static class Sys
   {
     // A string is IEnumerable too, so it is excluded; otherwise a scalar string would be split
     // into characters.
-    object v; var r=new List<string>(); if(d.TryGetValue(key,out v)&&v is System.Collections.IEnumerable&&!(v is string)) foreach(var item in (System.Collections.IEnumerable)v) r.Add(Convert.ToString(item));
+    object v; var r=new List<string>(); if(d.TryGetValue(key,out v)&&v is IEnumerable&&!(v is string)) foreach(var item in (IEnumerable)v) r.Add(Convert.ToString(item));
     return r;
   }
   public static Dictionary<string,object> Obj(Dictionary<string,object> d,string key)

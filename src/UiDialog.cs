@@ -354,7 +354,7 @@ internal sealed class UiTextBox : TextBox {
         if (m.Msg == 0x317) {
             base.WndProc(ref m);
             // Bit 2 of lParam is PRF_NONCLIENT; a zero wParam has no device context to draw on.
-            if (((long)(IntPtr)m.LParam & 2L) != 0 && m.WParam != IntPtr.Zero) {
+            if (((long)m.LParam & 2L) != 0 && m.WParam != IntPtr.Zero) {
                 using (Graphics g = Graphics.FromHdc(m.WParam))
                     DrawFrame(g);
             }
