@@ -14,7 +14,7 @@ using Microsoft.Win32;
 
 // The OT Cred Gateway Manager.
 //
-// A window with a row of page buttons along the top and a scrolling stack of cards.
+// A window with a side bar of page buttons and a scrolling stack of cards.
 // Screens paint from an in-memory snapshot of the machine, which is read on a
 // worker thread so the window never stops answering.
 sealed partial class GatewayManager : Form, IMessageFilter
