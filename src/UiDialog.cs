@@ -11,7 +11,6 @@ using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Mgmt = System.Management;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
@@ -391,7 +390,7 @@ internal sealed class UiTextBox : TextBox {
     }
 }
 
-// Pagina com FlowLayoutPanel: o .NET acha lugar para cada controle sozinho.
+// The page is a FlowLayoutPanel: .NET finds a place for each control by itself.
 internal sealed class PagePanel : FlowLayoutPanel {
     public PagePanel() {
         DoubleBuffered = true;
